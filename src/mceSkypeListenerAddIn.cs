@@ -120,9 +120,7 @@ namespace MediaCenter.mceSkypeListener.AddIn
 
                     Galvira.Utils.ToolsLib.LogStr("Startinfo: " + sInfo);
 
-                    // 4 + 1 sits where ShowMessage passes ihideAfterSec, so the summary hides
-                    // after 5 seconds.
-                    int id = mHost.HostControl.Dialog(sInfo, getTranslation("mcePhone for Skype Info"), sObj, 4 + 1, true, InstallDir + "mcePhone Thumbnail.PNG", null);
+                    int id = mHost.HostControl.Dialog(sInfo, getTranslation("mcePhone for Skype Info"), sObj, 5, true, InstallDir + "mcePhone Thumbnail.PNG", null);
                     switch (id)
                     {
                         case 100:
