@@ -84,7 +84,7 @@ namespace MediaCenter.mceSkypeListener.AddIn
             
             IntPtr hSkypeMain = FindWindow("tSkMainForm.UnicodeClass", null);
             
-            IntPtr i = StartHook(hSkypeMain, (IntPtr)0);
+            StartHook(hSkypeMain, IntPtr.Zero);
 
             if (Galvira.Utils.RegistryUtil.ReadFromRegistry(Microsoft.Win32.Registry.LocalMachine, @"SOFTWARE\Galvira\mcePhone", "InfoOnStart", "0") == "1")
             {
