@@ -53,7 +53,7 @@ namespace MediaCenter.mceSkypeListener.AddIn
             StopHook();
         }
 
-        unsafe void IAddInEntryPoint.Launch(AddInHost host)
+        void IAddInEntryPoint.Launch(AddInHost host)
         {
             Galvira.Utils.ToolsLib.LogStr("mceSkypeListener Launch");
             // This method is called when the add-in is intialized for the first time
