@@ -114,13 +114,13 @@ namespace MediaCenter.mceSkypeListener.AddIn
 
                 if (imissedCalls > 0 || inewvmails > 0)
                 {
-                    object[] sObj = new object[2];
-                    sObj[0] = getTranslation("Open mcePhone");
-                    sObj[1] = getTranslation("Hide");
+                    object[] oButtons = new object[2];
+                    oButtons[0] = getTranslation("Open mcePhone");
+                    oButtons[1] = getTranslation("Hide");
 
                     Galvira.Utils.ToolsLib.LogStr("Startinfo: " + sInfo);
 
-                    int id = mHost.HostControl.Dialog(sInfo, getTranslation("mcePhone for Skype Info"), sObj, 5, true, InstallDir + "mcePhone Thumbnail.PNG", null);
+                    int id = mHost.HostControl.Dialog(sInfo, getTranslation("mcePhone for Skype Info"), oButtons, 5, true, InstallDir + "mcePhone Thumbnail.PNG", null);
                     switch (id)
                     {
                         case 100:
@@ -166,15 +166,15 @@ namespace MediaCenter.mceSkypeListener.AddIn
                     {
                         return; //do not disturb
                     }
-                    object[] sObj = new object[3];
-                    sObj[0] = getTranslation("Pick up");
-                    sObj[1] = getTranslation("Reject");
-                    sObj[2] = getTranslation("Hide");
+                    object[] oButtons = new object[3];
+                    oButtons[0] = getTranslation("Pick up");
+                    oButtons[1] = getTranslation("Reject");
+                    oButtons[2] = getTranslation("Hide");
                     Galvira.Utils.ToolsLib.LogStr("incoming call " + skypeCall.CallID + ": " + skypeCall.PartnerDisplayname + " img: " + mobjSkypeAccess.getUserImage(skypeCall.PartnerHandle));
-                    // The switch reads the result as 100 plus the button's index in sObj: 100 Pick
+                    // The switch reads the result as 100 plus the button's index in oButtons: 100 Pick
                     // up, 101 Reject, 102 Hide. A timeout or any other result changes nothing. 10
                     // sits where ShowMessage passes its auto-hide seconds.
-                    int id = mHost.HostControl.Dialog(skypeCall.PartnerDisplayname, getTranslation("Incoming Skype call"), sObj, 10, true, mobjSkypeAccess.getUserImage(skypeCall.PartnerHandle), null);
+                    int id = mHost.HostControl.Dialog(skypeCall.PartnerDisplayname, getTranslation("Incoming Skype call"), oButtons, 10, true, mobjSkypeAccess.getUserImage(skypeCall.PartnerHandle), null);
                     switch (id)
                     {
                         case 100:
@@ -235,11 +235,11 @@ namespace MediaCenter.mceSkypeListener.AddIn
                     {
                         return; //do not disturb
                     }
-                    object[] sObj = new object[2];
-                    sObj[0] = getTranslation("Play");
-                    sObj[1] = getTranslation("Hide");
+                    object[] oButtons = new object[2];
+                    oButtons[0] = getTranslation("Play");
+                    oButtons[1] = getTranslation("Hide");
                     Galvira.Utils.ToolsLib.LogStr("incoming voicemail " + oVoiceMail.VoiceMailID + ": " + oVoiceMail.PartnerDisplayname);
-                    int id = mHost.HostControl.Dialog(oVoiceMail.PartnerDisplayname, getTranslation("New Skype voicemail"), sObj, 10, true, mobjSkypeAccess.getUserImage(oVoiceMail.PartnerHandle), null);
+                    int id = mHost.HostControl.Dialog(oVoiceMail.PartnerDisplayname, getTranslation("New Skype voicemail"), oButtons, 10, true, mobjSkypeAccess.getUserImage(oVoiceMail.PartnerHandle), null);
                     switch (id)
                     {
                         case 100:
@@ -273,9 +273,9 @@ namespace MediaCenter.mceSkypeListener.AddIn
             try
             {
                 Galvira.Utils.ToolsLib.LogStr("ShowMessage: " + text);
-                object[] sObj = new object[1];
-                sObj[0] = 1;
-                mHost.HostControl.Dialog(text, caption, sObj, ihideAfterSec, true, null, null);
+                object[] oButtons = new object[1];
+                oButtons[0] = 1;
+                mHost.HostControl.Dialog(text, caption, oButtons, ihideAfterSec, true, null, null);
             }
             catch (Exception e)
             {
