@@ -172,8 +172,7 @@ namespace MediaCenter.mceSkypeListener.AddIn
                     oButtons[2] = getTranslation("Hide");
                     Galvira.Utils.ToolsLib.LogStr("incoming call " + skypeCall.CallID + ": " + skypeCall.PartnerDisplayname + " img: " + mobjSkypeAccess.getUserImage(skypeCall.PartnerHandle));
                     // The switch reads the result as 100 plus the button's index in oButtons: 100 Pick
-                    // up, 101 Reject, 102 Hide. A timeout or any other result changes nothing. 10
-                    // sits where ShowMessage passes its auto-hide seconds.
+                    // up, 101 Reject, 102 Hide. A timeout or any other result changes nothing.
                     int id = mHost.HostControl.Dialog(skypeCall.PartnerDisplayname, getTranslation("Incoming Skype call"), oButtons, 10, true, mobjSkypeAccess.getUserImage(skypeCall.PartnerHandle), null);
                     switch (id)
                     {
